@@ -59,7 +59,7 @@ namespace ObriRa.DALNOLOR.Simpati.Service
                 LogMessage("---------------------------------------------------------------------------");
 
                 LogMessage($"Process: {procInfo.WorkingDirectory}{procInfo.FileName} {procInfo.Arguments}");
-                Process.Start(procInfo);
+                Process.Start(procInfo)?.Dispose();
 
                 LogMessage("Start up SimpatiService");
                 var start = DateTime.Now;
@@ -97,7 +97,7 @@ namespace ObriRa.DALNOLOR.Simpati.Service
             Process.Start(new ProcessStartInfo("SimSet", "-SHUTDOWN")
             {
                 WindowStyle = ProcessWindowStyle.Normal
-            });
+            })?.Dispose();
 
             LogMessage("Shutdown SimpatiService");
             var start = DateTime.Now;
