@@ -80,12 +80,12 @@ namespace ObriRa.DALNOLOR.Simpati.Service
 
                 LogMessage("SimpatiService started!");
             }
-            catch (Exception exc0)
+            catch (Exception exc)
             {
                 // Start failures are logged and swallowed rather than rethrown, so the service
                 // keeps running without the application.
-                System.Console.WriteLine(exc0.Message);
-                LogMessage($"EXCEPTION: {exc0.Message}");
+                System.Console.WriteLine(exc.Message);
+                LogMessage($"EXCEPTION: {exc.Message}");
             }
         }
         protected override void OnStop()
