@@ -122,9 +122,8 @@ namespace ObriRa.DALNOLOR.Simpati.Service
             string protFileName = Path.Combine(_folderForLog, LogFileName);
             try
             {
-                DateTime dt = DateTime.Now;
                 // Uses only dashes, so the tag is also valid inside the backup file name.
-                string formatedTimeTag = dt.ToString("dd-MM-yyyy-HH-mm-ss");
+                string formatedTimeTag = DateTime.Now.ToString("dd-MM-yyyy-HH-mm-ss");
 
                 if (!Directory.Exists(_folderForLog)) Directory.CreateDirectory(_folderForLog);
 
