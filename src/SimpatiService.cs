@@ -84,7 +84,7 @@ namespace ObriRa.DALNOLOR.Simpati.Service
             {
                 // Start failures are logged and swallowed rather than rethrown, so the service
                 // keeps running without the application.
-                System.Console.WriteLine(exc.Message);
+                Console.WriteLine(exc.Message);
                 LogMessage($"EXCEPTION: {exc.Message}");
             }
         }
